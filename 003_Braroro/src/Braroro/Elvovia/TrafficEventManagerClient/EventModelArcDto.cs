@@ -1,0 +1,11 @@
+namespace Braroro.Elvovia.TrafficEventManagerClient
+{
+    public class EventModelArcDto
+    {
+        public int? arcId;
+
+        public int? direction;
+
+        public int? arcOrder;
+    }
+}

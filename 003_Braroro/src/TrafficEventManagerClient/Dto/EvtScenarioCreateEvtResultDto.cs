@@ -1,0 +1,7 @@
+namespace TrafficEventManagerClient.Dto
+{
+    public class EvtScenarioCreateEvtResultDto
+    {
+        public string EventCode { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using Braroro.Elvovia.TC.Libs.DataModels.Notifications;
+using WorkflowManager.Config;
+
+namespace WorkflowManager
+{
+    public interface ISituationMessageFactory
+    {
+        /// <summary>
+        /// Both ids are nullable, so a message may be built with no task or no workflow id.
+        /// </summary>
+        SituationMessage BuildFromTaskWorkflow(NotificationUseCase useCase, int? taskInstanceId, int? workflowInstanceId);
+
+        SituationMessage BuildUserUnavailable(int userId);
+    }
+}
