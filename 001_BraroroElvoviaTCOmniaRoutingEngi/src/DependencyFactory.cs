@@ -1,7 +1,6 @@
 using Braroro.Elvovia.Libs.DependencyInjection;
 using Braroro.Elvovia.TC.Libs.Abstractions.Config;
 using Braroro.Elvovia.TC.Libs.Abstractions.Hosting;
-using Braroro.Elvovia.TC.Libs.MapMatching;
 using Braroro.Elvovia.TC.Libs.MicroserviceChassis;
 using Braroro.Elvovia.TC.Omnia.RoutingEngine.Config;
 using Braroro.Elvovia.TC.Omnia.RoutingEngine.Controllers;
@@ -21,7 +20,6 @@ namespace Braroro.Elvovia.TC.Omnia.RoutingEngine
             // through its constructor.
             this.RegisterConfig<IServiceConfig, ServiceConfig>();
             this.RegisterHostController<RoutingController>();
-            this.UseMapMatching();
         }
     }
 }

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using Braroro.Elvovia.Libs.DependencyInjection;
-using Braroro.Elvovia.Libs.MicroserviceBase;
+using Braroro.Elvovia.TC.Libs.MicroserviceChassis;
 
 namespace Braroro.Elvovia.TC.Omnia.RoutingEngine
 {

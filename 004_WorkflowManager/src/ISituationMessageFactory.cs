@@ -8,7 +8,7 @@ namespace WorkflowManager
         /// <summary>
         /// Both ids are nullable, so a message may be built with no task or no workflow id.
         /// </summary>
-        SituationMessage BuildFromTaskWorkflow(NotificationUseCase useCase, int? taskInstanceId, int? workflowInstanceId);
+        SituationMessage BuildFromTaskWorkflow(NotificationUseCase useCase, int? taskInstanceId, int? workflowInstanceId = null);
 
         SituationMessage BuildUserUnavailable(int userId);
     }

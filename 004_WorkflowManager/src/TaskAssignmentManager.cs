@@ -51,11 +51,16 @@ namespace WorkflowManager
 			return RequestHandoverTakeover(cmd);
 		}
 
+		public bool AcceptHandover(AcceptHandoverCmd cmd)
+		{
+			return AcceptHandoverTakeover(cmd.TaskInstanceId, cmd.WorkflowInstanceId, cmd.RequestingUserId, cmd.NewUserId, cmd.NewUserId, cmd.RequestTimestamp, NotificationUseCase.HandoverAccepted);
+		}
+
 		public bool RejectHandover(RejectHandoverCmd cmd)
 		{
 			// Throws if no workflow instance matches, before any notification is built or sent.
 			WorkflowInstance wi = this.agent.GetWorkflowInstances(cmd.WorkflowInstanceId, cmd.TaskInstanceId).First();
-			SituationMessage rejectHandover = situationMessageFactory.BuildFromTaskWorkflow(config.NotificationUseCase.HandoverRejected, cmd.TaskInstanceId, cmd.WorkflowInstanceId);
+			SituationMessage rejectHandover = situationMessageFactory.BuildFromTaskWorkflow(NotificationUseCase.HandoverRejected, cmd.TaskInstanceId, cmd.WorkflowInstanceId);
 			rejectHandover.UsersId.Add((int)cmd.RequestingUserId);
 
 			rejectHandover.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(cmd.RequestingUserId)));
@@ -73,10 +78,15 @@ namespace WorkflowManager
 			return RequestHandoverTakeover(cmd);
 		}
 
+		public bool AcceptTakeover(AcceptTakeoverCmd cmd)
+		{
+			return AcceptHandoverTakeover(cmd.TaskInstanceId, cmd.WorkflowInstanceId, cmd.RequestingUserId, cmd.NewUserId, cmd.RequestingUserId, cmd.RequestTimestamp, NotificationUseCase.TakeoverAccepted);
+		}
+
 		public bool RejectTakeover(RejectTakeoverCmd cmd)
 		{
 			WorkflowInstance wi = this.agent.GetWorkflowInstances(cmd.WorkflowInstanceId, cmd.TaskInstanceId).First();
-			SituationMessage rejectTakeover = situationMessageFactory.BuildFromTaskWorkflow(config.NotificationUseCase.HandoverRejected, cmd.TaskInstanceId, cmd.WorkflowInstanceId);
+			SituationMessage rejectTakeover = situationMessageFactory.BuildFromTaskWorkflow(NotificationUseCase.TakeoverRejected, cmd.TaskInstanceId, cmd.WorkflowInstanceId);
 			rejectTakeover.UsersId.Add((int)cmd.RequestingUserId);
 
 			rejectTakeover.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(cmd.RequestingUserId)));
@@ -92,7 +102,7 @@ namespace WorkflowManager
 
 		public bool SkipTask(SkipTaskCmd cmd)
 		{
-			SituationMessage skipTask = situationMessageFactory.BuildFromTaskWorkflow(config.NotificationUseCase.TaskSkipped, cmd.TaskInstanceId);
+			SituationMessage skipTask = situationMessageFactory.BuildFromTaskWorkflow(NotificationUseCase.TaskSkipped, cmd.TaskInstanceId);
 			skipTask.Parameters.Add(new Parameter("NOTE", cmd.Note));
 			skipTask.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(cmd.RequestingUserId)));
 			
@@ -223,14 +233,14 @@ namespace WorkflowManager
 
 				if (cmd.TaskInstanceId != null)
 				{
-					Braroro.Elvovia.TC.Libs.Abstractions.Logging.Logger.Debug($"Request {(cmd.RequestType == RequestHTOverType.Handover ? "handover":"takeover")} task scheduled for {cmd.ScheduledTime.Value.ToString("yyyy-MM-dd HH:mm")}. ID={cmd.TaskInstanceId.Value}");
+					Braroro.Elvovia.TC.Libs.Abstractions.Logging.Logger.Debug($"Request {(cmd.RequestType == NotificationUseCase.HandoverRequested ? "handover":"takeover")} task scheduled for {cmd.ScheduledTime.Value.ToString("yyyy-MM-dd HH:mm")}. ID={cmd.TaskInstanceId.Value}");
 					// TaskInstanceId takes precedence; WorkflowInstanceId is only used when no
 					// task id is given.
 					result = agent.UpdateScheduleStatusHTOverTask((int)cmd.TaskInstanceId, (DateTime)cmd.ScheduledTime, cmdJson);
 				}
 				else
 				{
-					Braroro.Elvovia.TC.Libs.Abstractions.Logging.Logger.Debug($"Request {(cmd.RequestType == RequestHTOverType.Handover ? "handover":"takeover")} workflow scheduled for {cmd.ScheduledTime.Value.ToString("yyyy-MM-dd HH:mm")}. ID={cmd.WorkflowInstanceId.Value}");
+					Braroro.Elvovia.TC.Libs.Abstractions.Logging.Logger.Debug($"Request {(cmd.RequestType == NotificationUseCase.HandoverRequested ? "handover":"takeover")} workflow scheduled for {cmd.ScheduledTime.Value.ToString("yyyy-MM-dd HH:mm")}. ID={cmd.WorkflowInstanceId.Value}");
 					result = agent.UpdateScheduleStatusHTOverWorkflow((int)cmd.WorkflowInstanceId, (DateTime)cmd.ScheduledTime, cmdJson);
 				}
 				// The cache entry is added even when the database update returned false.
@@ -238,6 +248,28 @@ namespace WorkflowManager
 			}
 			return result;
 
+		}
+
+		/// <summary>
+		/// The user the request was sent to accepted it: the task, or the workflow, passes to
+		/// assigneeId and the requesting user is notified.
+		/// </summary>
+		private bool AcceptHandoverTakeover(int? taskInstanceId, int? workflowInstanceId, int requestingUserId, int newUserId, int assigneeId, DateTime requestTimestamp, NotificationUseCase useCase)
+		{
+			WorkflowInstance wi = this.agent.GetWorkflowInstances(workflowInstanceId, taskInstanceId).First();
+			SituationMessage accept = situationMessageFactory.BuildFromTaskWorkflow(useCase, taskInstanceId, workflowInstanceId);
+			accept.UsersId.Add(requestingUserId);
+
+			accept.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(requestingUserId)));
+			accept.Parameters.Add(new Parameter("NEWUSERFULLNAME", notificationAgent.GetFullname(newUserId)));
+
+			// The user-action entry goes to the assignee the command took the work from.
+			LogTaskAction(taskInstanceId, workflowInstanceId, "Accept", "Workflow", workflowInstanceId != null ? "WORKFLOW_TAKEOVER_WORKFLOW" : "WORKFLOW_TAKEOVER_TASK");
+			if (!agent.UpdateAssignee(taskInstanceId, workflowInstanceId, assigneeId))
+				return false;
+
+			LogWorkflowTaskInstances(new LogWorkflowTaskInstances().GetLogInstance(taskInstanceId, wi, requestingUserId, newUserId, requestTimestamp, DateTime.Now, 1, null));
+			return messageBroker.Send(config.QueueOutput, new SituationCollection(accept));
 		}
 
 		/// <summary>
@@ -249,9 +281,9 @@ namespace WorkflowManager
 			{
 				WorkflowInstance wi = this.agent.GetWorkflowInstances(workflowInstanceId, taskInstanceId).First();
 
-				// The audit entry is recorded against the task's current assignee; with no task id
-				// First finds no match and throws, and the catch below absorbs it.
-				int? originalAssignees = wi.Tasks.First(t => t.TaskInstanceId == taskInstanceId)?.AssigneeId;
+				// The audit entry is recorded against the task's current assignee, or against the
+				// workflow's owner for a workflow-level command.
+				int? originalAssignees = taskInstanceId != null ? wi.Tasks.First(t => t.TaskInstanceId == taskInstanceId).AssigneeId : wi.OwnerId;
 
 				string taskName = null;
 				List<Parameter> parameters = new List<Parameter>(1) { new Parameter("SourceId", wi.SourceId) };

@@ -1,4 +1,6 @@
 using Braroro.Elvovia.TC.RoutingEngineHttpClient;
+using Braroro.Elvovia.TC.Omnia.RoutingEngine.Models;
+using Braroro.Elvovia.TC.Libs.Abstractions.SpatialReference;
 using Braroro.Elvovia.Libs.Serialization;
 using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
 using Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting;

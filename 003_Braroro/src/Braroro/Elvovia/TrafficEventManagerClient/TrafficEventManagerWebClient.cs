@@ -1,7 +1,4 @@
 using Newtonsoft.Json;
-using Braroro.Elvovia.TrafficEventManagerClient.Config;
-using Braroro.Elvovia.TrafficEventManagerClient.ExtendedHttpClient;
-using Braroro.Elvovia.TrafficEventManagerClient.ExtendedHttpClient.NetCoreExtensions;
 using Braroro.Elvovia.TrafficEventManagerClient;
 using System;
 using System.Collections.Generic;
@@ -51,7 +48,7 @@ namespace Braroro.Elvovia.TrafficEventManagerClient
                     _clientConfig = clientConfig;
                     // The certificate bypass flag is read from the OAuth object here and again on
                     // every post, so both places must agree.
-                    _client = ExtendedHttpClient.HttpClientFactory.Get(clientConfig.BaseUri, oauthTem.BypassCertificateValidation);
+                    _client = HttpClientFactory.Get(clientConfig.BaseUri, oauthTem.BypassCertificateValidation);
                     // Set last, after all fields are assigned, so a thread that sees IsInitialized
                     // true also sees the client and config.
                     IsInitialized = true;

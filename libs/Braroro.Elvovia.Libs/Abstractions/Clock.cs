@@ -1,0 +1,9 @@
+using System;
+
+namespace Braroro.Elvovia.TC.Libs.Abstractions
+{
+    public static class Clock
+    {
+        public static DateTime Now => DateTime.Now;
+    }
+}

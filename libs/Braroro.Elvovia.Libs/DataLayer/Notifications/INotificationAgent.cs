@@ -1,0 +1,7 @@
+namespace Braroro.Elvovia.TC.Libs.DataLayer.Notifications
+{
+    public interface INotificationAgent
+    {
+        string GetFullname(int userId);
+    }
+}

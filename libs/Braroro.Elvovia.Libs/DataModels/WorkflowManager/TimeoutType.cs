@@ -1,0 +1,8 @@
+namespace Braroro.Elvovia.TC.Libs.DataModels.WorkflowManager
+{
+    public enum TimeoutType
+    {
+        Reaction,
+        Completion
+    }
+}

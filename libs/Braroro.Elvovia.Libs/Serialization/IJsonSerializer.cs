@@ -1,0 +1,11 @@
+using System;
+
+namespace Braroro.Elvovia.Libs.Serialization
+{
+    public interface IJsonSerializer
+    {
+        string Serialize(object value);
+
+        object Deserialize(string json, Type type);
+    }
+}
