@@ -9,13 +9,14 @@ namespace Braroro.Elvovia.TC.Libs.MicroserviceChassis
     {
         /// <summary>
         /// Builds the web host from the factory's registrations, with appsettings.json read beside
-        /// the program and overridden by the arguments, and runs it until shutdown.
+        /// the program and overridden by the arguments (the process's own when none are given), and
+        /// runs it until shutdown.
         /// </summary>
         public static async Task Main(DependencyFactoryBase factory, string[] args = null)
         {
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions
             {
-                Args = args ?? Array.Empty<string>(),
+                Args = args ?? Environment.GetCommandLineArgs()[1..],
                 ContentRootPath = AppContext.BaseDirectory,
             });
             factory.Initialize(builder.Services, builder.Configuration);

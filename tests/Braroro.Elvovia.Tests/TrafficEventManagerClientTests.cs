@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Braroro.Elvovia.TrafficEventManagerClient;
+using TrafficEventManagerClient.Dto;
+using Xunit;
+
+namespace Braroro.Elvovia.Tests
+{
+    /// <summary>
+    /// The process-wide web client of the tests: the first GetInstance fixes its settings.
+    /// </summary>
+    public static class Tem
+    {
+        public static readonly TrafficEventManagerWebClient Client = TrafficEventManagerWebClient.GetInstance(
+            new OAuthTrafficEventManager(new OAuthConfig("workflowmanager", "workflowmanager", Repo.TemUrl + "token", "tests", "tests", true, false)),
+            new TrafficEventManagerClientConfig { BaseUri = Repo.TemUrl, Endpoints = new Dictionary<string, string> { ["Export"] = "Discard" } });
+
+        public static EventDto Event(string eventCode) =>
+            Client.GetEventInstances(new EvtQuery { EventCodes = new List<string> { eventCode } }).Value.Events.SingleOrDefault();
+    }
+
+    public class TrafficEventManagerClientTests
+    {
+        [Fact]
+        public void Operations_PostWithTheTokenAndReadTheAnswer()
+        {
+            var eventCode = $"EVT-{Guid.NewGuid():N}";
+
+            Assert.True(Tem.Client.CreateEvent(eventCode, DateTime.Now, 0, false));
+            Assert.True(Tem.Client.UpdateAssigneeEventOverview(-1, eventCode, 42));
+            Assert.True(Tem.Client.Terminate(eventCode, 'T', 1));
+            Assert.False(Tem.Client.Merge(eventCode, "EVT-unknown"));
+
+            var stored = Tem.Event(eventCode);
+            Assert.Equal(42, stored.AssigneeUserId);
+            Assert.Equal('T', stored.Status);
+            Assert.Equal(1, stored.Archived);
+        }
+
+        [Fact]
+        public void Endpoints_EntryReplacesTheOperationName()
+        {
+            // The tests' settings send Export to the Discard endpoint.
+            var eventCode = $"EVT-{Guid.NewGuid():N}";
+            Tem.Client.CreateEvent(eventCode, DateTime.Now, 0, false);
+
+            Assert.True(Tem.Client.Export(eventCode, 1));
+            Assert.Equal(0, Tem.Event(eventCode).Valid);
+        }
+
+        [Fact]
+        public void Example_RunsItsOperationsAndFailsOnAWrongPassword()
+        {
+            var settings = File.ReadAllText(Path.Combine(Repo.Root, "examples/TrafficEventManagerExample/settings.json")).Replace("5082", "5182");
+
+            var (exitCode, output) = RunExample(settings);
+            Assert.Equal(0, exitCode);
+            Assert.Matches("GetEventInstances: EXAMPLE-\\d+ instance \\d+ assignee 7 status A", output);
+            Assert.Contains("Terminate: True", output);
+
+            (exitCode, output) = RunExample(settings.Replace("\"Password\": \"workflowmanager\"", "\"Password\": \"wrong\""));
+            Assert.NotEqual(0, exitCode);
+            Assert.Contains("401 (Unauthorized)", output);
+        }
+
+        private static (int ExitCode, string Output) RunExample(string settings)
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, settings);
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(Repo.Program("examples/TrafficEventManagerExample", "TrafficEventManagerExample"));
+            info.ArgumentList.Add(file);
+            using var process = Process.Start(info);
+            var output = process.StandardOutput.ReadToEndAsync();
+            var error = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            File.Delete(file);
+            return (process.ExitCode, output.Result + error);
+        }
+    }
+}
