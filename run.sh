@@ -21,7 +21,7 @@ infra() {
     [ "$(psql_postgres "SELECT 1 FROM pg_roles WHERE rolname = 'omnia'")" = 1 ] || psql_postgres "CREATE ROLE omnia LOGIN PASSWORD 'omnia'"
     for db in "$@"; do
         [ "$(psql_postgres "SELECT 1 FROM pg_database WHERE datname = '$db'")" = 1 ] || runuser -u postgres -- createdb -O omnia "$db"
-        PGPASSWORD=omnia psql -q -h 127.0.0.1 -U omnia -d "$db" -f libs/Braroro.Elvovia.Libs/DataLayer/schema.sql
+        PGPASSWORD=omnia PGOPTIONS=--client-min-messages=warning psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U omnia -d "$db" -f libs/Braroro.Elvovia.Libs/DataLayer/schema.sql
     done
     if ! command -v rabbitmq-server >/dev/null; then
         apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq rabbitmq-server >/dev/null
