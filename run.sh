@@ -27,7 +27,7 @@ infra() {
         apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq rabbitmq-server >/dev/null
     fi
     rabbitmqctl -q status >/dev/null 2>&1 || rabbitmq-server -detached
-    rabbitmqctl -q await_startup --timeout 120 >/dev/null
+    for _ in $(seq 60); do rabbitmqctl -q await_startup >/dev/null 2>&1 && break; sleep 2; done
     rabbitmq-plugins -q enable rabbitmq_management >/dev/null
 }
 
