@@ -144,8 +144,6 @@ namespace Braroro.Elvovia.Tests
 
         public HttpClient Http { get; } = new HttpClient();
 
-        public string Url => this.url;
-
         public HttpResponseMessage Post(string path, object body) => this.Http.PostAsJsonAsync(this.url + path, body).Result;
 
         public void Restart()

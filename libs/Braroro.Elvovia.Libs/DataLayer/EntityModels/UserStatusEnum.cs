@@ -1,11 +1,10 @@
 namespace Braroro.Elvovia.TC.Libs.DataLayer.EntityModels
 {
     /// <summary>
-    /// Values of user_status.user_status_id.
+    /// Values of user_status.user_status_id (1 is Available).
     /// </summary>
     public enum UserStatusEnum
     {
-        Available = 1,
         Unavailable = 2,
         Offline = 3
     }

@@ -211,7 +211,7 @@ namespace Braroro.Elvovia.TC.Libs.DataLayer.WorkflowManager
         {
             using var connection = this.Connect();
             return connection.Query<UserStatus>(
-                "SELECT user_id, user_status_id, expiration_time FROM user_status WHERE expiration_time < @now AND user_status_id <> @offline",
+                "SELECT user_id FROM user_status WHERE expiration_time < @now AND user_status_id <> @offline",
                 new { now = Clock.Now, offline = (int)UserStatusEnum.Offline }).ToList();
         }
 

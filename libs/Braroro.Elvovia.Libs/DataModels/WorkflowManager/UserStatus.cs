@@ -1,13 +1,10 @@
-using System;
-
 namespace Braroro.Elvovia.TC.Libs.DataModels.WorkflowManager
 {
+    /// <summary>
+    /// A user whose status is to change.
+    /// </summary>
     public class UserStatus
     {
         public int UserId { get; set; }
-
-        public int UserStatusId { get; set; }
-
-        public DateTime? ExpirationTime { get; set; }
     }
 }
