@@ -22,6 +22,7 @@ namespace Braroro.Elvovia.TC.Libs.Messaging
         private readonly IModel sendChannel;
         private readonly IModel receiveChannel;
         private readonly List<string> pendingQueues = new List<string>();
+        private readonly HashSet<string> declaredQueues = new HashSet<string>();
         private EventHandler<MessageEventArgs> messageReceived;
 
         public RabbitMqMessageBroker(IConfiguration configuration, IJsonSerializer serializer)
@@ -81,7 +82,12 @@ namespace Braroro.Elvovia.TC.Libs.Messaging
             {
                 lock (this.sendChannel)
                 {
-                    this.sendChannel.QueueDeclare(queue, true, false, false, null);
+                    if (!this.declaredQueues.Contains(queue))
+                    {
+                        this.sendChannel.QueueDeclare(queue, true, false, false, null);
+                        this.declaredQueues.Add(queue);
+                    }
+
                     var properties = this.sendChannel.CreateBasicProperties();
                     properties.Type = message.GetType().FullName;
                     properties.ContentType = "application/json";
