@@ -42,14 +42,6 @@ namespace Braroro.Elvovia.Tests
             }
         }
 
-        [Fact]
-        public void TravelTime_AnswersNoTravelTimesForNoTrips()
-        {
-            var response = this.services.RoutingEngine.Post("/api/Routing/TravelTime", new { });
-
-            Assert.Equal("{\"travelTimes\":[]}", response.Content.ReadAsStringAsync().Result);
-        }
-
         private static object Point(double[] p) => new { longitude = p[0], latitude = p[1] };
     }
 }

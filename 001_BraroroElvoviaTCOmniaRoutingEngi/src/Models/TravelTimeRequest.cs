@@ -8,6 +8,6 @@ namespace Braroro.Elvovia.TC.Omnia.RoutingEngine.Models
         /// <summary>
         /// One travel time is returned per trip, in the same order.
         /// </summary>
-        public IEnumerable<Trip> Trips { get; set; } = new List<Trip>();
+        public IEnumerable<Trip> Trips { get; set; }
     }
 }
