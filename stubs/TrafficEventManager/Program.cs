@@ -68,6 +68,7 @@ object? Run(string operation, JsonObject body)
                 created["TypeId"] = body["eventTypeId"]?.DeepClone();
                 created["SubTypeId"] = body["eventSubtypeId"]?.DeepClone();
                 created["AssigneeUserId"] = body["eventAssigneeId"]?.DeepClone();
+                created["UpdateTime"] = body["updateTime"]?.DeepClone() ?? DateTime.Now;
             }
 
             return new { InstanceId = (int?)created?["EventInstanceId"], IsSuccess = created != null, EventCode = code };

@@ -38,6 +38,14 @@ namespace Braroro.Elvovia.Tests
             Assert.Equal(42, stored.AssigneeUserId);
             Assert.Equal('T', stored.Status);
             Assert.Equal(1, stored.Archived);
+
+            // An event instance created and changed without an update time reads back with what each sent.
+            Assert.True(Tem.Client.CreateEventInstance(eventCode, 0, 'A', 0, 1, 1, 1, null, null, eventTypeId: 5, eventSubtypeId: 6, updateTime: null, null, null, 1, 0, 0, 1, 1, "tests", "tests", "Main street", 0, 15.97f, 45.81f, "EPSG:4326", "", 0, 0, "", "", "", "", "", "Accident", 0, eventAssigneeId: 7, null, false, null, null, null).IsSuccess);
+            stored = Tem.Event(eventCode);
+            Assert.Equal((5, 6, (int?)7), (stored.TypeId, stored.SubTypeId, stored.AssigneeUserId));
+            Assert.True(Tem.Client.Update(eventCode, 0, 'A', 0, 1, 1, 1, null, null, eventTypeId: 8, eventSubtypeId: 9, updateTime: null, null, null, 1, 0, 0, 1, 1, "tests", "tests", "Main street", 0, 15.97f, 45.81f, "EPSG:4326", "", 0, 0, "", "", "", "", "Accident", 0, eventAssigneeId: 10, null, false, null, null, null).IsSuccess);
+            stored = Tem.Event(eventCode);
+            Assert.Equal((8, 9, (int?)10), (stored.TypeId, stored.SubTypeId, stored.AssigneeUserId));
         }
 
         [Fact]
