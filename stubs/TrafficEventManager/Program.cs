@@ -132,12 +132,12 @@ JsonObject Add(string code)
     return e;
 }
 
-// Copies the body's fields onto the event; field names match the event's, ignoring case.
+// Copies the body's non-null fields onto the event; field names match the event's, ignoring case.
 void Copy(JsonObject from, JsonObject to)
 {
     foreach (var (key, value) in from)
     {
-        if (key != "eventCode")
+        if (key != "eventCode" && value != null)
         {
             to[key] = value?.DeepClone();
         }

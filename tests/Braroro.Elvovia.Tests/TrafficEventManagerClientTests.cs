@@ -46,6 +46,12 @@ namespace Braroro.Elvovia.Tests
             Assert.True(Tem.Client.Update(eventCode, 0, 'A', 0, 1, 1, 1, null, null, eventTypeId: 8, eventSubtypeId: 9, updateTime: null, null, null, 1, 0, 0, 1, 1, "tests", "tests", "Main street", 0, 15.97f, 45.81f, "EPSG:4326", "", 0, 0, "", "", "", "", "Accident", 0, eventAssigneeId: 10, null, false, null, null, null).IsSuccess);
             stored = Tem.Event(eventCode);
             Assert.Equal((8, 9, (int?)10), (stored.TypeId, stored.SubTypeId, stored.AssigneeUserId));
+
+            // A scenario event instance made from a model without coordinates reads back with its id, type and subtype.
+            var scenarioCode = $"SCN-{Guid.NewGuid():N}";
+            var instanceId = Tem.Client.EvtScenarioCreateEvtInstance(new EventModelDto { eventTypeId = 7, eventSubtypeId = 8, scnName = "flood" }, "2026-12-14 22:00", null, scenarioCode, "flood");
+            stored = Tem.Event(scenarioCode);
+            Assert.Equal((instanceId, 7, 8), (stored.EventInstanceId, stored.TypeId, stored.SubTypeId));
         }
 
         [Fact]
