@@ -139,7 +139,7 @@ void Copy(JsonObject from, JsonObject to)
     {
         if (key != "eventCode" && value != null)
         {
-            to[key] = value?.DeepClone();
+            to[key] = value.DeepClone();
         }
     }
 }
