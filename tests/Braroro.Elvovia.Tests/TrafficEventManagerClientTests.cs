@@ -3,6 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Security;
+using System.Threading;
+using System.Threading.Tasks;
 using Braroro.Elvovia.TrafficEventManagerClient;
 using TrafficEventManagerClient.Dto;
 using Xunit;
@@ -66,6 +71,25 @@ namespace Braroro.Elvovia.Tests
         }
 
         [Fact]
+        public void SignIn_KeepsItsTokenForItsLifetime()
+        {
+            var oauth = new OAuthTrafficEventManager(new OAuthConfig("workflowmanager", "workflowmanager", Repo.TemUrl + "token", "tests", "tests", true, false));
+
+            var token = oauth.ExecuteGetAccessToken(false).Token;
+            Assert.Equal(token, oauth.ExecuteGetAccessToken(false).Token);
+        }
+
+        [Fact]
+        public void Post_LeavesTheProcessWideCertificateCheckAloneWhileBypassing()
+        {
+            var handler = new RecordingHandler();
+
+            new HttpClient(handler).PostWithJsonResponse<bool>(Repo.TemUrl, true, null, new StringContent(string.Empty));
+
+            Assert.Null(handler.ProcessWideCallback);
+        }
+
+        [Fact]
         public void Example_RunsItsOperationsAndFailsOnAWrongPassword()
         {
             var settings = File.ReadAllText(Path.Combine(Repo.Root, "examples/TrafficEventManagerExample/settings.json")).Replace("5082", "5182");
@@ -93,6 +117,20 @@ namespace Braroro.Elvovia.Tests
             process.WaitForExit();
             File.Delete(file);
             return (process.ExitCode, output.Result + error);
+        }
+
+        /// <summary>
+        /// Answers true, and keeps the process-wide certificate callback seen while sending.
+        /// </summary>
+        private sealed class RecordingHandler : HttpMessageHandler
+        {
+            public RemoteCertificateValidationCallback ProcessWideCallback { get; private set; }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                this.ProcessWideCallback = ServicePointManager.ServerCertificateValidationCallback;
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("true") });
+            }
         }
     }
 }

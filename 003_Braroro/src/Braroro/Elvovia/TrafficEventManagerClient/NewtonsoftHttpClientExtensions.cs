@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Braroro.Elvovia.TC.Libs.Abstractions.Util;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -13,10 +14,6 @@ namespace Braroro.Elvovia.TrafficEventManagerClient
     public static class NewtonsoftHttpClientExtensions
     {
         private static readonly object _lockObj = new object();
-        private static readonly System.Net.Security.RemoteCertificateValidationCallback _cbBypassCertificateValidation = (object sender, X509Certificate cert, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors) =>
-        {
-            return true;
-        };
 
         public static T PostWithJsonResponse<T>(this HttpClient httpClient,
             string baseUri,
@@ -30,10 +27,10 @@ namespace Braroro.Elvovia.TrafficEventManagerClient
             {
                 var uri = baseUri;
                 if (parameters != null && parameters.Any())
-                    uri = baseUri + "?" + string.Join("&", parameters.Select(kvp => kvp.Key + "=" + kvp.Value));
+                    uri = baseUri + "?" + string.Join("&", parameters.Select(kvp => Uri.EscapeDataString(kvp.Key) + "=" + Uri.EscapeDataString(kvp.Value)));
 
-                if (bypassCertificateValidation)
-                    ServicePointManager.ServerCertificateValidationCallback += _cbBypassCertificateValidation;
+                // A certificate bypass is the HttpClient's own: its handler accepts any certificate
+                // for that client only.
                 var originalProtocol = ServicePointManager.SecurityProtocol;
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -45,7 +42,6 @@ namespace Braroro.Elvovia.TrafficEventManagerClient
                 }
                 finally
                 {
-                    ServicePointManager.ServerCertificateValidationCallback -= _cbBypassCertificateValidation;
                     ServicePointManager.SecurityProtocol = originalProtocol;
                 }
 
@@ -58,7 +54,7 @@ namespace Braroro.Elvovia.TrafficEventManagerClient
         public static T PostAsJsonWithJsonResponse<T>(this HttpClient httpClient, string baseUri, bool bypassCertificateValidation, Dictionary<string, string> parameters, object value, JsonSerializerSettings settings = null, CancellationToken cancellationToken = default)
         {
             var serialized = JsonConvert.SerializeObject(value, settings);
-            return PostWithJsonResponse<T>(httpClient, baseUri, bypassCertificateValidation, parameters, new StringContent(serialized, Encoding.UTF8, "application/json"), null, cancellationToken);
+            return PostWithJsonResponse<T>(httpClient, baseUri, bypassCertificateValidation, parameters, new StringContent(serialized, Encoding.UTF8, "application/json"), settings, cancellationToken);
         }
     }
 }

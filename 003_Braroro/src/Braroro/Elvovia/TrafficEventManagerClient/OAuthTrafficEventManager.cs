@@ -73,7 +73,8 @@ namespace Braroro.Elvovia.TrafficEventManagerClient
                 {
                     Token = result.Token,
                     TokenType = "Bearer",
-                    RefreshTokenExpiresIn = GetExpirationFromToken(result.RefreshTokenExpiresIn)
+                    ExpiresIn = result.ExpiresIn,
+                    RefreshTokenExpiresIn = result.RefreshTokenExpiresIn
                 };
                 return accessToken;
             }
@@ -87,15 +88,8 @@ namespace Braroro.Elvovia.TrafficEventManagerClient
         {
             if (accessToken == null || !lastRefresh.HasValue)
                 return true;
-            DateTime expirationTime = lastRefresh.Value.AddSeconds(accessToken.RefreshTokenExpiresIn);
+            DateTime expirationTime = lastRefresh.Value.AddSeconds(accessToken.ExpiresIn);
             return expirationTime <= DateTime.Now;
-        }
-
-        private int GetExpirationFromToken(long value)
-        {
-            var timeRemaining = TimeSpan.FromMilliseconds(value - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-            var result = Convert.ToInt32(timeRemaining.TotalSeconds);
-            return result;
         }
 
     }

@@ -46,8 +46,8 @@ namespace Braroro.Elvovia.TrafficEventManagerClient
                 {
                     _oauthTem = oauthTem;
                     _clientConfig = clientConfig;
-                    // The certificate bypass flag is read from the OAuth object here and again on
-                    // every post, so both places must agree.
+                    // The certificate bypass flag is read from the OAuth object here, into this
+                    // client's own handler.
                     _client = HttpClientFactory.Get(clientConfig.BaseUri, oauthTem.BypassCertificateValidation);
                     // Set last, after all fields are assigned, so a thread that sees IsInitialized
                     // true also sees the client and config.
