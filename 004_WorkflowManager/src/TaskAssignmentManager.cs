@@ -61,16 +61,16 @@ namespace WorkflowManager
 			// Throws if no workflow instance matches, before any notification is built or sent.
 			WorkflowInstance wi = this.agent.GetWorkflowInstances(cmd.WorkflowInstanceId, cmd.TaskInstanceId).First();
 			SituationMessage rejectHandover = situationMessageFactory.BuildFromTaskWorkflow(NotificationUseCase.HandoverRejected, cmd.TaskInstanceId, cmd.WorkflowInstanceId);
-			rejectHandover.UsersId.Add((int)cmd.RequestingUserId);
+			rejectHandover?.UsersId.Add((int)cmd.RequestingUserId);
 
-			rejectHandover.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(cmd.RequestingUserId)));
-			rejectHandover.Parameters.Add(new Parameter("NEWUSERFULLNAME", notificationAgent.GetFullname(cmd.NewUserId)));
+			rejectHandover?.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(cmd.RequestingUserId)));
+			rejectHandover?.Parameters.Add(new Parameter("NEWUSERFULLNAME", notificationAgent.GetFullname(cmd.NewUserId)));
 
 			// The audit entries are written before the send, so they are kept even when sending
 			// fails.
 			LogTaskAction(cmd.TaskInstanceId, cmd.WorkflowInstanceId, "Reject", "Workflow", cmd.WorkflowInstanceId != null ? "WORKFLOW_TAKEOVER_WORKFLOW" : "WORKFLOW_TAKEOVER_TASK");
 			LogWorkflowTaskInstances(new LogWorkflowTaskInstances().GetLogInstance(cmd.TaskInstanceId, wi, (int)cmd.RequestingUserId, (int)cmd.NewUserId, null, DateTime.Now, 0, null));
-			return messageBroker.Send(config.QueueOutput, new SituationCollection(rejectHandover));
+			return rejectHandover != null && messageBroker.Send(config.QueueOutput, new SituationCollection(rejectHandover));
 		}
 
 		public bool RequestTakeover(RequestTakeoverCmd cmd)
@@ -87,13 +87,13 @@ namespace WorkflowManager
 		{
 			WorkflowInstance wi = this.agent.GetWorkflowInstances(cmd.WorkflowInstanceId, cmd.TaskInstanceId).First();
 			SituationMessage rejectTakeover = situationMessageFactory.BuildFromTaskWorkflow(NotificationUseCase.TakeoverRejected, cmd.TaskInstanceId, cmd.WorkflowInstanceId);
-			rejectTakeover.UsersId.Add((int)cmd.RequestingUserId);
+			rejectTakeover?.UsersId.Add((int)cmd.RequestingUserId);
 
-			rejectTakeover.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(cmd.RequestingUserId)));
-			rejectTakeover.Parameters.Add(new Parameter("NEWUSERFULLNAME", notificationAgent.GetFullname(cmd.NewUserId)));
+			rejectTakeover?.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(cmd.RequestingUserId)));
+			rejectTakeover?.Parameters.Add(new Parameter("NEWUSERFULLNAME", notificationAgent.GetFullname(cmd.NewUserId)));
 
 			// Here the send happens first and the audit entries follow, unlike RejectHandover.
-			bool result = messageBroker.Send(config.QueueOutput, new SituationCollection(rejectTakeover));
+			bool result = rejectTakeover != null && messageBroker.Send(config.QueueOutput, new SituationCollection(rejectTakeover));
 			
 			LogTaskAction(cmd.TaskInstanceId, cmd.WorkflowInstanceId, "Reject", "Workflow", cmd.WorkflowInstanceId != null ? "WORKFLOW_TAKEOVER_WORKFLOW" : "WORKFLOW_TAKEOVER_TASK");
 			LogWorkflowTaskInstances(new LogWorkflowTaskInstances().GetLogInstance(cmd.TaskInstanceId, wi, (int)cmd.RequestingUserId, (int)cmd.NewUserId, null, DateTime.Now, 0, null));
@@ -103,14 +103,14 @@ namespace WorkflowManager
 		public bool SkipTask(SkipTaskCmd cmd)
 		{
 			SituationMessage skipTask = situationMessageFactory.BuildFromTaskWorkflow(NotificationUseCase.TaskSkipped, cmd.TaskInstanceId);
-			skipTask.Parameters.Add(new Parameter("NOTE", cmd.Note));
-			skipTask.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(cmd.RequestingUserId)));
+			skipTask?.Parameters.Add(new Parameter("NOTE", cmd.Note));
+			skipTask?.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(cmd.RequestingUserId)));
 			
 			// The skip is stored and logged before the notification; the result returned is only
-			// the send result.
+			// the send result, false when there is no notification to send.
 			agent.SkipTask(cmd.TaskInstanceId, cmd.Note);
 			LogTaskAction(cmd.TaskInstanceId, null, "Skip", "Workflow", "WORKFLOW_TASK_OPERATION");
-			return messageBroker.Send(config.QueueOutput, new SituationCollection(skipTask));
+			return skipTask != null && messageBroker.Send(config.QueueOutput, new SituationCollection(skipTask));
 		}
 
 		public bool StartTask(StartTaskCmd cmd)
@@ -137,7 +137,8 @@ namespace WorkflowManager
 			if (cmd.UserStatusId == (int)UserStatusEnum.Unavailable)
 			{
 				SituationMessage situationMessage = situationMessageFactory.BuildUserUnavailable(cmd.UserId);
-				messageBroker.Send(config.QueueOutput, new SituationCollection(situationMessage));
+				if (situationMessage != null)
+					messageBroker.Send(config.QueueOutput, new SituationCollection(situationMessage));
 			}
 
 			return result;
@@ -196,6 +197,8 @@ namespace WorkflowManager
 			
 
 			htOver = situationMessageFactory.BuildFromTaskWorkflow(cmd.RequestType, cmd.TaskInstanceId, cmd.WorkflowInstanceId);
+			if (htOver == null)
+				return false;
 			// For a task-level request the factory still adds a WORKFLOWINSTANCEID parameter, so
 			// it is stripped here.
 			if (cmd.WorkflowInstanceId == null) htOver.Parameters.RemoveAll(p => p.Key.Equals("WORKFLOWINSTANCEID"));
@@ -258,10 +261,10 @@ namespace WorkflowManager
 		{
 			WorkflowInstance wi = this.agent.GetWorkflowInstances(workflowInstanceId, taskInstanceId).First();
 			SituationMessage accept = situationMessageFactory.BuildFromTaskWorkflow(useCase, taskInstanceId, workflowInstanceId);
-			accept.UsersId.Add(requestingUserId);
+			accept?.UsersId.Add(requestingUserId);
 
-			accept.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(requestingUserId)));
-			accept.Parameters.Add(new Parameter("NEWUSERFULLNAME", notificationAgent.GetFullname(newUserId)));
+			accept?.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(requestingUserId)));
+			accept?.Parameters.Add(new Parameter("NEWUSERFULLNAME", notificationAgent.GetFullname(newUserId)));
 
 			// The user-action entry goes to the assignee the command took the work from.
 			LogTaskAction(taskInstanceId, workflowInstanceId, "Accept", "Workflow", workflowInstanceId != null ? "WORKFLOW_TAKEOVER_WORKFLOW" : "WORKFLOW_TAKEOVER_TASK");
@@ -269,7 +272,7 @@ namespace WorkflowManager
 				return false;
 
 			LogWorkflowTaskInstances(new LogWorkflowTaskInstances().GetLogInstance(taskInstanceId, wi, requestingUserId, newUserId, requestTimestamp, DateTime.Now, 1, null));
-			return messageBroker.Send(config.QueueOutput, new SituationCollection(accept));
+			return accept != null && messageBroker.Send(config.QueueOutput, new SituationCollection(accept));
 		}
 
 		/// <summary>

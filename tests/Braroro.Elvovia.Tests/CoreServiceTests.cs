@@ -20,7 +20,7 @@ namespace Braroro.Elvovia.Tests
         public void Situation_BecomesWorkflowWithItsUrlFilledAndItsEventAssigned()
         {
             Db.Users(1101);
-            var template = Db.Template(1100, "http://ops/{{ROAD}}?cams={{NEARESTCAMERAS}}&tlcs={{NEARESTTLCS}}&corridor={{CORRIDORID}}&panel={{PANELID}}&x={{UNKNOWN}}");
+            var template = Db.Template(1100, "http://ops/{{ROAD}}?cams={{NEARESTCAMERAS}}&tlcs={{NEARESTTLCS}}&corridor={{CORRIDORID}}&panel={{PANELID}}&x={{UNKNOWN}}&at=km{{LOCATION_X_1}}east");
             Db.Execute("INSERT INTO user_area_template VALUES (1101, 1100, @template, 0)", new { template });
             // Around latitude 10, longitude 20: three cameras by distance, a fourth beyond the
             // three asked for, two controllers, and two panels of which 1131 is the fastest to
@@ -38,7 +38,7 @@ namespace Braroro.Elvovia.Tests
             Repo.WaitFor(() => Tem.Event(eventCode).AssigneeUserId == 1101, "the event's assignee");
             var workflow = Db.Query<(int Owner, string Source, string Url, int Assignee)>(
                 "SELECT w.owner_id, w.source_id, t.action_url, t.assignee_id FROM workflow_instance w JOIN task_instance t USING (workflow_instance_id) WHERE w.deduplication_key = 'job'").Single();
-            Assert.Equal((1101, eventCode, "http://ops/A1?cams=1111,1112,1113&tlcs=1121,1122&corridor=1141&panel=1131&x=", 1101), workflow);
+            Assert.Equal((1101, eventCode, "http://ops/A1?cams=1111,1112,1113&tlcs=1121,1122&corridor=1141&panel=1131&x=&at=km20east", 1101), workflow);
         }
 
         [Fact]

@@ -164,7 +164,10 @@ namespace Braroro.Elvovia.Tests
             this.process.BeginOutputReadLine();
             this.process.BeginErrorReadLine();
             Repo.WaitFor(() => this.Answers() || this.process.HasExited, $"{this.url} to start");
-            Assert.False(this.process.HasExited, this.output.ToString());
+            lock (this.output)
+            {
+                Assert.False(this.process.HasExited, this.output.ToString());
+            }
         }
 
         private bool Answers()

@@ -81,6 +81,51 @@ namespace Braroro.Elvovia.Tests
         }
     }
 
+    [CollectionDefinition("Unnotified")]
+    public class UnnotifiedCollection : ICollectionFixture<UnnotifiedWorkflowManager>
+    {
+    }
+
+    /// <summary>
+    /// A WorkflowManager whose timeout service ticks every second, with no notification configured
+    /// for rejected handovers, task completion timeouts and skipped tasks.
+    /// </summary>
+    public sealed class UnnotifiedWorkflowManager : IDisposable
+    {
+        public WorkflowManagerHost Host { get; } = new WorkflowManagerHost(5192, "unnotified",
+            new[] { 2, 8, 11 }.Select(i => $"--WorkflowManager:NotificationConfigs:{i}:UseCase=HandoverRequested")
+                .Concat(new[] { "--WorkflowManager:TimeoutService:DueTime=00:00:01", "--WorkflowManager:TimeoutService:Period=00:00:01", "--UserTask:Enabled=false", "--ScheduledHTOverTask:Enabled=false" }).ToArray());
+
+        public void Dispose() => this.Host.Dispose();
+    }
+
+    [Collection("Unnotified")]
+    public class UnnotifiedUseCaseTests
+    {
+        private readonly WorkflowManagerHost workflowManager;
+
+        public UnnotifiedUseCaseTests(UnnotifiedWorkflowManager unnotified)
+        {
+            this.workflowManager = unnotified.Host;
+        }
+
+        [Fact]
+        public void CommandsAndTimeouts_WorkWithoutTheirNotification()
+        {
+            Db.Users(2201, 2202);
+            var tasks = Db.Workflow(Db.Template(2200, "http://ops", reactionMinutes: 1, completionMinutes: 2), 2201, 10, 2202, 2202);
+
+            // The skip is stored and the rejection logged, with nothing sent.
+            Assert.False(this.workflowManager.Command("SkipTask", new { TaskInstanceId = tasks[0], RequestingUserId = 2201, Note = "not needed" }));
+            Assert.True(Db.Scalar<bool>("SELECT skipped FROM task_instance WHERE task_instance_id = @task", new { task = tasks[0] }));
+            Assert.False(this.workflowManager.Command("RejectHandover", new { TaskInstanceId = tasks[1], NewUserId = 2201, RequestingUserId = 2202 }));
+            Assert.Equal(1, Db.Scalar<int>("SELECT count(*) FROM workflow_task_log WHERE task_instance_id = @task AND accepted = 0", new { task = tasks[1] }));
+
+            // The task's completion timeout goes unnotified; its reaction timeout is still sent.
+            Assert.Equal(new[] { 2202, 2201 }, this.workflowManager.WaitSent(10, "TASKINSTANCEID", tasks[1]).UsersId);
+        }
+    }
+
     [Collection("Services")]
     public class DisabledTimedServiceTests
     {

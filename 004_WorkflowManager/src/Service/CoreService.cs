@@ -76,8 +76,8 @@ namespace WorkflowManager.Service
                 }
 
                 var parameters = message.Parameters;
-                var workflowSourceDescription = parameters.FirstOrDefault(p => p.Key == "WORKFLOW_SOURCE_DESCRIPTION")?.Value.ToString();
-                var workflowSourceId = parameters.FirstOrDefault(p => p.Key == "WORKFLOW_SOURCE_ID")?.Value.ToString();
+                var workflowSourceDescription = parameters.FirstOrDefault(p => p.Key == "WORKFLOW_SOURCE_DESCRIPTION")?.Value?.ToString();
+                var workflowSourceId = parameters.FirstOrDefault(p => p.Key == "WORKFLOW_SOURCE_ID")?.Value?.ToString();
                 var workflowTemplates =
                     this.workflowManagerAgent.GetWorkflowTemplates(message.TypeCode, message.SubTypeCode);
 
@@ -95,7 +95,7 @@ namespace WorkflowManager.Service
                     // the instance.
                     var areaId = message?.AreasId?.FirstOrDefault();
                     if (!int.TryParse(
-                        parameters.FirstOrDefault(p => p.Key == "WORKFLOW_OWNER_ID")?.Value.ToString(),
+                        parameters.FirstOrDefault(p => p.Key == "WORKFLOW_OWNER_ID")?.Value?.ToString(),
                         out var workflowOwnerId))
                     {
                         ownerId = this.workflowManagerAgent.GetPossibleOwnerId(areaId, workflowTemplateId: workflowTemplate.WorkflowTemplateId);
@@ -227,10 +227,10 @@ namespace WorkflowManager.Service
             double? x = double.TryParse(longitude, out var parsedX) ? parsedX : (double?)null;
             string resultText = text;
 
-            var pattern = "\\w*" + PLACEHOLDER_START + "\\s*\\w*\\s*" + PLACEHOLDER_END + "\\w*";
-            // CORRIDORID and PANELID are filled only when both appear in the URL and the situation
-            // has both coordinates. Otherwise they fall through to the generic placeholder
-            // handling.
+            var pattern = PLACEHOLDER_START + "\\s*\\w*\\s*" + PLACEHOLDER_END;
+            // CORRIDORID and PANELID are filled only when both appear in the URL, the situation
+            // has both coordinates and a message sign has a travel time. Otherwise they fall
+            // through to the generic placeholder handling.
             if (x != null && y != null
                 && text != null && text.Contains("{{CORRIDORID}}") && text.Contains("{{PANELID}}"))
             {
@@ -282,18 +282,21 @@ namespace WorkflowManager.Service
                         Trips = Trips
                     }).Result.TravelTimes.OrderBy(x => x.Duration).FirstOrDefault();
 
-                    // The chosen travel time is mapped back to its sign by exact equality of
-                    // origin coordinates. These are the same values copied into the trip above.
-                    var panelId = trips.FirstOrDefault(x =>
-                                x.Latitude == tt.Trip.Origin.Latitude
-                             && x.Longitude == tt.Trip.Origin.Longitude).PanelId;
+                    if (tt != null)
+                    {
+                        // The chosen travel time is mapped back to its sign by exact equality of
+                        // origin coordinates. These are the same values copied into the trip above.
+                        var panelId = trips.FirstOrDefault(x =>
+                                    x.Latitude == tt.Trip.Origin.Latitude
+                                 && x.Longitude == tt.Trip.Origin.Longitude).PanelId;
 
-                    var corridor = this.workflowManagerAgent.GetCorridorId(panelId);
-                    // -1 marks "no corridor" and becomes an empty string in the URL.
-                    var corridorId = corridor.Any() ? corridor.First() : -1;
-                    resultText = text
-                        .Replace("{{CORRIDORID}}", corridorId == -1 ? string.Empty : corridorId.ToString())
-                        .Replace("{{PANELID}}", panelId.ToString());
+                        var corridor = this.workflowManagerAgent.GetCorridorId(panelId);
+                        // -1 marks "no corridor" and becomes an empty string in the URL.
+                        var corridorId = corridor.Any() ? corridor.First() : -1;
+                        resultText = text
+                            .Replace("{{CORRIDORID}}", corridorId == -1 ? string.Empty : corridorId.ToString())
+                            .Replace("{{PANELID}}", panelId.ToString());
+                    }
                 }
             }
             // Any exception raised while filling placeholders returns the untouched template URL.

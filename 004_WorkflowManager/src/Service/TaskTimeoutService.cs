@@ -56,6 +56,12 @@ namespace WorkflowManager.Service
                     var situationMessage =
                         situationMessageFactory.BuildFromTaskWorkflow( NotificationUseCase.TaskCompletionTimeoutElapsed, task.TaskInstanceId );
 
+                    // A use case with no notification configured is not notified.
+                    if ( situationMessage == null )
+                    {
+                        continue;
+                    }
+
                     situationMessage.UsersId.Add( task.AssigneeId );
                     situationMessage.UsersId.Add( workflow.OwnerId );
                     situationMessage.DeduplicationKey = serviceName;
@@ -80,6 +86,12 @@ namespace WorkflowManager.Service
                     var situationMessage =
                         situationMessageFactory.BuildFromTaskWorkflow( NotificationUseCase.TaskReactionTimeoutElapsed, task.TaskInstanceId );
 
+                    // A use case with no notification configured is not notified.
+                    if ( situationMessage == null )
+                    {
+                        continue;
+                    }
+
                     situationMessage.UsersId.Add( task.AssigneeId );
                     situationMessage.UsersId.Add( workflow.OwnerId );
                     situationMessage.DeduplicationKey = serviceName;
@@ -101,6 +113,12 @@ namespace WorkflowManager.Service
 
                     var situationMessage =
                         situationMessageFactory.BuildFromTaskWorkflow( NotificationUseCase.WorkflowCompletionTimeoutElapsed, null, workflow.WorkflowInstanceId );
+
+                    // A use case with no notification configured is not notified.
+                    if ( situationMessage == null )
+                    {
+                        continue;
+                    }
 
                     situationMessage.UsersId.Add( workflowForConfig.OwnerId );
                     situationMessage.DeduplicationKey = serviceName;
