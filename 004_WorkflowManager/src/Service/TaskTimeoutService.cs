@@ -86,7 +86,6 @@ namespace WorkflowManager.Service
                     var situationMessage =
                         situationMessageFactory.BuildFromTaskWorkflow( NotificationUseCase.TaskReactionTimeoutElapsed, task.TaskInstanceId );
 
-                    // A use case with no notification configured is not notified.
                     if ( situationMessage == null )
                     {
                         continue;
@@ -114,7 +113,6 @@ namespace WorkflowManager.Service
                     var situationMessage =
                         situationMessageFactory.BuildFromTaskWorkflow( NotificationUseCase.WorkflowCompletionTimeoutElapsed, null, workflow.WorkflowInstanceId );
 
-                    // A use case with no notification configured is not notified.
                     if ( situationMessage == null )
                     {
                         continue;
