@@ -7,8 +7,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 out() { echo "$1/bin/Release/net10.0/$2.dll"; }
-RE=$(out 001_BraroroElvoviaTCOmniaRoutingEngi Braroro.Elvovia.TC.Omnia.RoutingEngine)
-WM=$(out 004_WorkflowManager Braroro.Elvovia.TC.WorkflowManager)
+RE=$(out src/Braroro.Elvovia.TC.Omnia.RoutingEngine Braroro.Elvovia.TC.Omnia.RoutingEngine)
+WM=$(out src/Braroro.Elvovia.TC.WorkflowManager Braroro.Elvovia.TC.WorkflowManager)
 MIREO=$(out stubs/Mireo Mireo)
 TEM=$(out stubs/TrafficEventManager TrafficEventManager)
 EXAMPLE=$(out examples/TrafficEventManagerExample TrafficEventManagerExample)

@@ -202,7 +202,7 @@ namespace Braroro.Elvovia.Tests
     public sealed class Services : IDisposable
     {
         public ServiceProcess RoutingEngine { get; } = new ServiceProcess("http://127.0.0.1:5180",
-            Repo.Program("001_BraroroElvoviaTCOmniaRoutingEngi", "Braroro.Elvovia.TC.Omnia.RoutingEngine"), "--ServiceConfig:MireoUrl=" + Repo.MireoUrl);
+            Repo.Program("src/Braroro.Elvovia.TC.Omnia.RoutingEngine", "Braroro.Elvovia.TC.Omnia.RoutingEngine"), "--ServiceConfig:MireoUrl=" + Repo.MireoUrl);
 
         public WorkflowManagerHost WorkflowManager { get; } = new WorkflowManagerHost(5190, "main",
             "--WorkflowManager:TimeoutService:DueTime=01:00:00", "--ScheduledHTOverTask:Enabled=false",
@@ -224,7 +224,7 @@ namespace Braroro.Elvovia.Tests
         private readonly RabbitMqMessageBroker broker;
 
         public WorkflowManagerHost(int port, string queues, params string[] settings)
-            : base($"http://127.0.0.1:{port}", Repo.Program("004_WorkflowManager", "Braroro.Elvovia.TC.WorkflowManager"), Settings(queues).Concat(settings).ToArray())
+            : base($"http://127.0.0.1:{port}", Repo.Program("src/Braroro.Elvovia.TC.WorkflowManager", "Braroro.Elvovia.TC.WorkflowManager"), Settings(queues).Concat(settings).ToArray())
         {
             this.broker = NewBroker();
             this.broker.Subscribe($"test.{queues}.output");
