@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Braroro.Elvovia.TrafficEventManagerClient;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -60,9 +59,9 @@ namespace Braroro.Elvovia.TrafficEventManagerClient
         /// The arguments matter only on the first call; afterwards this simply returns the existing
         /// instance.
         /// </summary>
-        public static TrafficEventManagerWebClient GetInstance(OAuthTrafficEventManager oauthOmiaServer, TrafficEventManagerClientConfig clientConfig)
+        public static TrafficEventManagerWebClient GetInstance(OAuthTrafficEventManager oauthTem, TrafficEventManagerClientConfig clientConfig)
         {
-            Instance.Init(oauthOmiaServer, clientConfig);
+            Instance.Init(oauthTem, clientConfig);
             return Instance;
         }
 
@@ -315,9 +314,9 @@ namespace Braroro.Elvovia.TrafficEventManagerClient
         /// <summary>
         /// The empty anonymous object posts {} rather than a null body.
         /// </summary>
-        public global::TrafficEventManagerClient.Dto.EvtScenarioCreateEvtResultDto EvtScenarioCreateEvt()
+        public EvtScenarioCreateEvtResultDto EvtScenarioCreateEvt()
         {
-            return PostAsJsonWithJsonResponse<global::TrafficEventManagerClient.Dto.EvtScenarioCreateEvtResultDto>(_clientConfig.Endpoints.GetValueOrKey(nameof(EvtScenarioCreateEvt)), null, new {});
+            return PostAsJsonWithJsonResponse<EvtScenarioCreateEvtResultDto>(_clientConfig.Endpoints.GetValueOrKey(nameof(EvtScenarioCreateEvt)), null, new {});
         }
 
         /// <summary>
@@ -338,9 +337,9 @@ namespace Braroro.Elvovia.TrafficEventManagerClient
         /// This is the only operation whose endpoint key is a literal rather than nameof, so
         /// renaming the method does not change the key "EventInstances".
         /// </summary>
-        public global::TrafficEventManagerClient.Dto.ResultDto<global::TrafficEventManagerClient.Dto.EventInstancesDto> GetEventInstances(global::TrafficEventManagerClient.Dto.EvtQuery evtQuery)
+        public ResultDto<EventInstancesDto> GetEventInstances(EvtQuery evtQuery)
         {
-            return PostAsJsonWithJsonResponse<global::TrafficEventManagerClient.Dto.ResultDto<global::TrafficEventManagerClient.Dto.EventInstancesDto>>(_clientConfig.Endpoints.GetValueOrKey("EventInstances"), null, evtQuery);
+            return PostAsJsonWithJsonResponse<ResultDto<EventInstancesDto>>(_clientConfig.Endpoints.GetValueOrKey("EventInstances"), null, evtQuery);
         }
 
         public bool EscalateEvent(string eventCode, string reason, int userId)
