@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
+using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
 using Braroro.Elvovia.TC.Libs.DataLayer.Notifications;
 using Braroro.Elvovia.TC.Libs.DataLayer.WorkflowManager;
 using Braroro.Elvovia.TC.Libs.DataModels;
@@ -61,7 +62,7 @@ namespace WorkflowManager
 			// Throws if no workflow instance matches, before any notification is built or sent.
 			WorkflowInstance wi = this.agent.GetWorkflowInstances(cmd.WorkflowInstanceId, cmd.TaskInstanceId).First();
 			SituationMessage rejectHandover = situationMessageFactory.BuildFromTaskWorkflow(NotificationUseCase.HandoverRejected, cmd.TaskInstanceId, cmd.WorkflowInstanceId);
-			rejectHandover?.UsersId.Add((int)cmd.RequestingUserId);
+			rejectHandover?.UsersId.Add(cmd.RequestingUserId);
 
 			rejectHandover?.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(cmd.RequestingUserId)));
 			rejectHandover?.Parameters.Add(new Parameter("NEWUSERFULLNAME", notificationAgent.GetFullname(cmd.NewUserId)));
@@ -69,7 +70,7 @@ namespace WorkflowManager
 			// The audit entries are written before the send, so they are kept even when sending
 			// fails.
 			LogTaskAction(cmd.TaskInstanceId, cmd.WorkflowInstanceId, "Reject", "Workflow", cmd.WorkflowInstanceId != null ? "WORKFLOW_TAKEOVER_WORKFLOW" : "WORKFLOW_TAKEOVER_TASK");
-			LogWorkflowTaskInstances(new LogWorkflowTaskInstances().GetLogInstance(cmd.TaskInstanceId, wi, (int)cmd.RequestingUserId, (int)cmd.NewUserId, null, DateTime.Now, 0, null));
+			LogWorkflowTaskInstances(new LogWorkflowTaskInstances().GetLogInstance(cmd.TaskInstanceId, wi, cmd.RequestingUserId, cmd.NewUserId, null, DateTime.Now, 0, null));
 			return rejectHandover != null && messageBroker.Send(config.QueueOutput, new SituationCollection(rejectHandover));
 		}
 
@@ -87,7 +88,7 @@ namespace WorkflowManager
 		{
 			WorkflowInstance wi = this.agent.GetWorkflowInstances(cmd.WorkflowInstanceId, cmd.TaskInstanceId).First();
 			SituationMessage rejectTakeover = situationMessageFactory.BuildFromTaskWorkflow(NotificationUseCase.TakeoverRejected, cmd.TaskInstanceId, cmd.WorkflowInstanceId);
-			rejectTakeover?.UsersId.Add((int)cmd.RequestingUserId);
+			rejectTakeover?.UsersId.Add(cmd.RequestingUserId);
 
 			rejectTakeover?.Parameters.Add(new Parameter("REQUESTINGUSERFULLNAME", notificationAgent.GetFullname(cmd.RequestingUserId)));
 			rejectTakeover?.Parameters.Add(new Parameter("NEWUSERFULLNAME", notificationAgent.GetFullname(cmd.NewUserId)));
@@ -96,7 +97,7 @@ namespace WorkflowManager
 			bool result = rejectTakeover != null && messageBroker.Send(config.QueueOutput, new SituationCollection(rejectTakeover));
 			
 			LogTaskAction(cmd.TaskInstanceId, cmd.WorkflowInstanceId, "Reject", "Workflow", cmd.WorkflowInstanceId != null ? "WORKFLOW_TAKEOVER_WORKFLOW" : "WORKFLOW_TAKEOVER_TASK");
-			LogWorkflowTaskInstances(new LogWorkflowTaskInstances().GetLogInstance(cmd.TaskInstanceId, wi, (int)cmd.RequestingUserId, (int)cmd.NewUserId, null, DateTime.Now, 0, null));
+			LogWorkflowTaskInstances(new LogWorkflowTaskInstances().GetLogInstance(cmd.TaskInstanceId, wi, cmd.RequestingUserId, cmd.NewUserId, null, DateTime.Now, 0, null));
 			return result;
 		}
 
@@ -163,7 +164,7 @@ namespace WorkflowManager
 		{
 			WorkflowInstance workflowInstance;
 			int? newUserId;
-			SituationMessage htOver = new SituationMessage();
+			SituationMessage htOver;
 
 			// A request that was scheduled is sent now, so its scheduled marker in the database is
 			// cleared and it leaves the cache first; the timer then never picks it up a second
@@ -236,14 +237,14 @@ namespace WorkflowManager
 
 				if (cmd.TaskInstanceId != null)
 				{
-					Braroro.Elvovia.TC.Libs.Abstractions.Logging.Logger.Debug($"Request {(cmd.RequestType == NotificationUseCase.HandoverRequested ? "handover":"takeover")} task scheduled for {cmd.ScheduledTime.Value.ToString("yyyy-MM-dd HH:mm")}. ID={cmd.TaskInstanceId.Value}");
+					Logger.Debug($"Request {(cmd.RequestType == NotificationUseCase.HandoverRequested ? "handover":"takeover")} task scheduled for {cmd.ScheduledTime.Value.ToString("yyyy-MM-dd HH:mm")}. ID={cmd.TaskInstanceId.Value}");
 					// TaskInstanceId takes precedence; WorkflowInstanceId is only used when no
 					// task id is given.
 					result = agent.UpdateScheduleStatusHTOverTask((int)cmd.TaskInstanceId, (DateTime)cmd.ScheduledTime, cmdJson);
 				}
 				else
 				{
-					Braroro.Elvovia.TC.Libs.Abstractions.Logging.Logger.Debug($"Request {(cmd.RequestType == NotificationUseCase.HandoverRequested ? "handover":"takeover")} workflow scheduled for {cmd.ScheduledTime.Value.ToString("yyyy-MM-dd HH:mm")}. ID={cmd.WorkflowInstanceId.Value}");
+					Logger.Debug($"Request {(cmd.RequestType == NotificationUseCase.HandoverRequested ? "handover":"takeover")} workflow scheduled for {cmd.ScheduledTime.Value.ToString("yyyy-MM-dd HH:mm")}. ID={cmd.WorkflowInstanceId.Value}");
 					result = agent.UpdateScheduleStatusHTOverWorkflow((int)cmd.WorkflowInstanceId, (DateTime)cmd.ScheduledTime, cmdJson);
 				}
 				// The cache entry is added even when the database update returned false.
@@ -286,7 +287,7 @@ namespace WorkflowManager
 
 				// The audit entry is recorded against the task's current assignee, or against the
 				// workflow's owner for a workflow-level command.
-				int? originalAssignees = taskInstanceId != null ? wi.Tasks.First(t => t.TaskInstanceId == taskInstanceId).AssigneeId : wi.OwnerId;
+				int? originalAssignee = taskInstanceId != null ? wi.Tasks.First(t => t.TaskInstanceId == taskInstanceId).AssigneeId : wi.OwnerId;
 
 				string taskName = null;
 				List<Parameter> parameters = new List<Parameter>(1) { new Parameter("SourceId", wi.SourceId) };
@@ -296,14 +297,14 @@ namespace WorkflowManager
 					parameters.Add(new Parameter("TaskName", taskName));
 				}
 
-				if (!agent.LogUserAction((int)originalAssignees, functionCode, actionType, actionName, parameters))
+				if (!agent.LogUserAction((int)originalAssignee, functionCode, actionType, actionName, parameters))
 				{
-					Braroro.Elvovia.TC.Libs.Abstractions.Logging.Logger.Error($"Error logging user action");
+					Logger.Error("Error logging user action");
 				}
 			}
 			catch (Exception e)
 			{
-				Braroro.Elvovia.TC.Libs.Abstractions.Logging.Logger.Error(e.Message);
+				Logger.Error(e.Message);
 			}
 		}
 
@@ -314,12 +315,12 @@ namespace WorkflowManager
 				// Both a false return and an exception only log an error.
 				if (!agent.LogWorkflowTaskInstances(logTaskInstances))
 				{
-					Braroro.Elvovia.TC.Libs.Abstractions.Logging.Logger.Error($"Error logging Workflow/task action");
+					Logger.Error("Error logging Workflow/task action");
 				}
 			}
 			catch (Exception e)
 			{
-				Braroro.Elvovia.TC.Libs.Abstractions.Logging.Logger.Error(e.Message);
+				Logger.Error(e.Message);
 			}
 		}
 

@@ -212,7 +212,7 @@ namespace WorkflowManager.Controllers
         {
             if ( !cmd.TaskInstanceId.HasValue )
             {
-                return (ActionResult<bool>)BadRequest( "TaskInstanceId is required" );
+                return BadRequest( "TaskInstanceId is required" );
             }
             return taskAssignmentManager.SaveTaskNote( cmd );
         }

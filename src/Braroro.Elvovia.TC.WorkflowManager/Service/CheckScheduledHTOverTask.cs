@@ -43,7 +43,7 @@ namespace WorkflowManager.Service
 				{
 					try
 					{
-						RequestHTOverCmd cmd = (RequestHTOverCmd)JsonSerializer.Deserialize(record.ScheduledHTOverRequestJSON, typeof(RequestHTOverCmd));
+						RequestHTOverCmd cmd = JsonSerializer.Deserialize<RequestHTOverCmd>(record.ScheduledHTOverRequestJSON);
 						scheduledHTOverCache.AddScheduledRequestIfNotExist(cmd);
 					}
 					catch (Exception e)
