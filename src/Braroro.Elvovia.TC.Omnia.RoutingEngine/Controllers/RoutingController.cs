@@ -57,11 +57,11 @@ namespace Braroro.Elvovia.TC.Omnia.RoutingEngine.Controllers
                 var uri = $"{serviceConfig.MireoUrl}/{waypoints}?date={now:yyyy-MM-dd}";
                 // Trips are requested one after another; blocking on Result ties up the request
                 // thread and surfaces failures as AggregateException.
-                var requestString = httpClient.GetStringAsync(uri);
-                var dtraf = System.Text.Json.JsonSerializer
-                                  .Deserialize<DrivingTraffic>(requestString.Result, jsonOptions);
+                var responseBody = httpClient.GetStringAsync(uri);
+                var drivingTraffic = System.Text.Json.JsonSerializer
+                                  .Deserialize<DrivingTraffic>(responseBody.Result, jsonOptions);
                 // Results stay aligned with the trip order of the request.
-                resp.TravelTimes.Add(Map(dtraf, trip));
+                resp.TravelTimes.Add(Map(drivingTraffic, trip));
             }
 
             return resp;

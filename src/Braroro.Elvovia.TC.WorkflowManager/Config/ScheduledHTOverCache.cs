@@ -9,33 +9,33 @@ namespace WorkflowManager.Config
 
     public class ScheduledHTOverCache : IScheduledHTOverCache
     {
-        private ConcurrentDictionary<string, RequestHTOverCmd> dictScehduledReq;
+        private ConcurrentDictionary<string, RequestHTOverCmd> dictScheduledReq;
         public ScheduledHTOverCache()
         {
-            dictScehduledReq = new ConcurrentDictionary<string, RequestHTOverCmd>();
+            dictScheduledReq = new ConcurrentDictionary<string, RequestHTOverCmd>();
         }
 
         public void AddScheduledRequestIfNotExist(RequestHTOverCmd req)
         {
             var key = GetKey(req);
 
-            if (!dictScehduledReq.ContainsKey(key))
-                dictScehduledReq.TryAdd(key, req);
+            if (!dictScheduledReq.ContainsKey(key))
+                dictScheduledReq.TryAdd(key, req);
         }
 
         public void RemoveScheduledRequest(RequestHTOverCmd req)
         {
             var key = GetKey(req);
 
-            if (dictScehduledReq.ContainsKey(key))
-                dictScehduledReq.Remove(key, out RequestHTOverCmd req1);
+            if (dictScheduledReq.ContainsKey(key))
+                dictScheduledReq.Remove(key, out _);
         }
 
         public bool ExistScheduledRequest(RequestHTOverCmd req)
         {
             var key = GetKey(req);
 
-            if (dictScehduledReq.ContainsKey(key))
+            if (dictScheduledReq.ContainsKey(key))
                 return true;
             else
                 return false;
@@ -43,12 +43,12 @@ namespace WorkflowManager.Config
 
         public List<RequestHTOverCmd> GetAllRequests()
         {
-            return dictScehduledReq.Values.ToList();
+            return dictScheduledReq.Values.ToList();
         }
 
         public List<RequestHTOverCmd> GetRequestsToSend() 
         {
-            return dictScehduledReq.Values.Where(f => f.ScheduledTime <= DateTime.Now).ToList();
+            return dictScheduledReq.Values.Where(f => f.ScheduledTime <= DateTime.Now).ToList();
         }
 
         private string GetKey(RequestHTOverCmd req)

@@ -200,7 +200,7 @@ namespace WorkflowManager.Service
                             }
                             if (actionTaken) break;
                             maxRetries--;
-                            System.Threading.Thread.Sleep(2000);
+                            Thread.Sleep(2000);
                         }
                     }
                 }
@@ -221,10 +221,10 @@ namespace WorkflowManager.Service
         private string ReplaceParameters(string text, List<Parameter> parameters)
         {
             var latitude = parameters.FirstOrDefault(p => p.Key == "LOCATION_Y_1")?.Value?.ToString();
-            double? y = double.TryParse(latitude, out var parsedY) ? parsedY : (double?)null;
+            double? y = double.TryParse(latitude, out var parsedY) ? parsedY : null;
 
             var longitude = parameters.FirstOrDefault(p => p.Key == "LOCATION_X_1")?.Value?.ToString();
-            double? x = double.TryParse(longitude, out var parsedX) ? parsedX : (double?)null;
+            double? x = double.TryParse(longitude, out var parsedX) ? parsedX : null;
             string resultText = text;
 
             var pattern = PLACEHOLDER_START + "\\s*\\w*\\s*" + PLACEHOLDER_END;
@@ -234,19 +234,19 @@ namespace WorkflowManager.Service
             if (x != null && y != null
                 && text != null && text.Contains("{{CORRIDORID}}") && text.Contains("{{PANELID}}"))
             {
-                var trips = this.workflowManagerAgent.GetNearestVMS(y.Value, x.Value, this.config.TotalNearestVms ?? 10).ToList();
-                List<Trip> Trips = new();
-                foreach (var t in trips)
+                var nearestVms = this.workflowManagerAgent.GetNearestVMS(y.Value, x.Value, this.config.TotalNearestVms ?? 10).ToList();
+                List<Trip> trips = new();
+                foreach (var vms in nearestVms)
                 {
                     // Each trip runs from a message sign to the situation point. The sign with the
                     // shortest travel duration is picked, not the one nearest in straight-line
                     // distance.
-                    Trips.Add(new Trip
+                    trips.Add(new Trip
                     {
                         Origin = new GeographyPoint()
                         {
-                            Latitude = t.Latitude.Value,
-                            Longitude = t.Longitude.Value,
+                            Latitude = vms.Latitude.Value,
+                            Longitude = vms.Longitude.Value,
                             IsValid = true
                         },
                         Waypoints = new List<GeographyPoint>(1)
@@ -261,7 +261,7 @@ namespace WorkflowManager.Service
                     });
                 }
 
-                if (Trips.Count > 0)
+                if (trips.Count > 0)
                 {
                     // A single client tagged "RoutingEngine" is created on first use and reused
                     // afterwards. Its base URI comes from configuration at that moment.
@@ -279,14 +279,14 @@ namespace WorkflowManager.Service
                     var routing = new RoutingEngineRoutingClient(httpClient);
                     var tt = routing.TravelTimeAsync(new TravelTimeRequest
                     {
-                        Trips = Trips
+                        Trips = trips
                     }).Result.TravelTimes.OrderBy(x => x.Duration).FirstOrDefault();
 
                     if (tt != null)
                     {
                         // The chosen travel time is mapped back to its sign by exact equality of
                         // origin coordinates. These are the same values copied into the trip above.
-                        var panelId = trips.FirstOrDefault(x =>
+                        var panelId = nearestVms.FirstOrDefault(x =>
                                     x.Latitude == tt.Trip.Origin.Latitude
                                  && x.Longitude == tt.Trip.Origin.Longitude).PanelId;
 
@@ -332,10 +332,10 @@ namespace WorkflowManager.Service
             // lands in the catch of ReplaceParameters.
             var par = parameters.SingleOrDefault(p => p.Key.Equals(key.Trim(), StringComparison.OrdinalIgnoreCase));
             var latitude = parameters.FirstOrDefault(p => p.Key == "LOCATION_Y_1")?.Value?.ToString();
-            double? y = double.TryParse(latitude, out var parsedY) ? parsedY : (double?)null;
+            double? y = double.TryParse(latitude, out var parsedY) ? parsedY : null;
 
             var longitude = parameters.FirstOrDefault(p => p.Key == "LOCATION_X_1")?.Value?.ToString();
-            double? x = double.TryParse(longitude, out var parsedX) ? parsedX : (double?)null;
+            double? x = double.TryParse(longitude, out var parsedX) ? parsedX : null;
 
             if (key.Equals("NEARESTCAMERAS", StringComparison.OrdinalIgnoreCase))
             {

@@ -21,7 +21,7 @@ namespace WorkflowManager.Service
         private readonly IWorkflowManagerAgent agent;
         private readonly ISituationMessageFactory situationMessageFactory;
         private readonly IMessageBroker messageBroker;
-        private readonly List<string> sendedCache = new List<string>();
+        private readonly List<string> sentCache = new List<string>();
 
         public TaskTimeoutService( INotificationAgent notificationAgent, IWorkflowManagerConfiguration config, IWorkflowManagerAgent agent, ISituationMessageFactory situationMessageFactory, IMessageBroker messageBroker )
         {
@@ -48,7 +48,7 @@ namespace WorkflowManager.Service
             {
                 var serviceName = $"WorkflowManager_TaskCompletionTimeoutElapsed_{task.TaskInstanceId}";
 
-                if ( !sendedCache.Contains( serviceName ) )
+                if ( !sentCache.Contains( serviceName ) )
                 {
                     var workflow = agent.GetWorkflowInstances( taskInstanceId: task.TaskInstanceId ).First();
                     workflowsForTasks.Add( task.TaskInstanceId, workflow );
@@ -77,7 +77,7 @@ namespace WorkflowManager.Service
             {
                 var serviceName = $"WorkflowManager_TaskReactionTimeoutElapsed_{task.TaskInstanceId}";
 
-                if ( !sendedCache.Contains( serviceName ) )
+                if ( !sentCache.Contains( serviceName ) )
                 {
                     var workflow = workflowsForTasks.ContainsKey( task.TaskInstanceId ) ?
                         workflowsForTasks[task.TaskInstanceId] :
@@ -106,7 +106,7 @@ namespace WorkflowManager.Service
             {
                 var serviceName = $"WorkflowManager_WorkflowCompletionTimeoutElapsed_{workflow.WorkflowInstanceId}";
 
-                if ( !sendedCache.Contains( serviceName ) )
+                if ( !sentCache.Contains( serviceName ) )
                 {
                     var workflowForConfig = agent.GetWorkflowInstances( workflow.WorkflowInstanceId ).First();
 
@@ -128,22 +128,22 @@ namespace WorkflowManager.Service
                 }
             }
 
-            var batchs = msgList.Batch( 50 );
+            var batches = msgList.Batch( 50 );
 
-            foreach ( var batch in batchs )
+            foreach ( var batch in batches )
             {
                 var collection = new SituationCollection( batch );
 
                 if ( messageBroker.Send( config.QueueOutput, collection ) )
                 {
-                    sendedCache.AddRange( batch.Select( x => x.DeduplicationKey ) );
+                    sentCache.AddRange( batch.Select( x => x.DeduplicationKey ) );
                 }
             }
 
             // Ограничиваем размер кэша по количеству отправленных событий
-            if ( sendedCache.Count > 10000 )
+            if ( sentCache.Count > 10000 )
             {
-                sendedCache.RemoveRange( 0, sendedCache.Count - 10000 );
+                sentCache.RemoveRange( 0, sentCache.Count - 10000 );
             }
         }
 
